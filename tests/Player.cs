@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using StbImageWriteSharp;
 using UnityEngine;
 
@@ -21,6 +22,11 @@ static class Player
         game.WaitForExit();
         return output;
     }
+
+    // each `show` in the output: from a root line to the next line that is not indented
+    public static string[] Shows(string output) =>
+        System.Text.RegularExpressions.Regex.Matches(output, @"^VisualElement\n(  .*\n)*", System.Text.RegularExpressions.RegexOptions.Multiline)
+            .Select(m => m.Value).ToArray();
 
     // A w x h picture, coloured by (x, y) with y from the top, saved as a PNG or, by its name, a JPG.
     public static string Picture(string name, int w, int h, Func<int, int, Color32> color)
