@@ -23,12 +23,16 @@ public class ConvertTests
     [Fact]
     public void CellsThePictureNeverTouchesStayEmpty()
     {
-        // a black 16 x 16 picture at scale 1, centred on (64, 32): cells 56..71 x 24..39
-        byte[] bits = NameTagTool.Convert(Fill(256, new Color32(0, 0, 0, 255)), 16, 16, 64, 32, 1f, 0.5f, false, false);
+        // a light grey 16 x 16 picture at scale 1, centred on (64, 32), covers cells 56..71 x 24..39;
+        // darkness and shading reach no cell beyond it
+        byte[] bits = NameTagTool.Convert(Fill(256, new Color32(245, 245, 245, 255)), 16, 16, 64, 32, 1f, 0.95f, true, false);
         Assert.Equal(1024, bits.Length);
-        Assert.Equal(256, Count(bits));
-        Assert.True(Ink(bits, 56, 24) && Ink(bits, 71, 39));
-        Assert.False(Ink(bits, 55, 24) || Ink(bits, 72, 39) || Ink(bits, 56, 40));
+        int inside = 0;
+        for (int y = 0; y < 64; y++)
+            for (int x = 0; x < 128; x++)
+                if (x >= 56 && x < 72 && y >= 24 && y < 40) inside += Ink(bits, x, y) ? 1 : 0;
+                else Assert.False(Ink(bits, x, y), $"ink at {x}, {y}");
+        Assert.True(inside > 0);
     }
 
     [Fact]

@@ -45,6 +45,16 @@ static class Player
         return path;
     }
 
+    // a copy of the picture padded with zeros to the length
+    public static string Padded(string picture, string name, long length)
+    {
+        string path = Path.Combine(Folder, name);
+        using FileStream file = File.Create(path);
+        file.Write(File.ReadAllBytes(picture));
+        file.SetLength(length);
+        return path;
+    }
+
     public static readonly Color32 Red = new Color32(255, 0, 0, 255), Black = new Color32(0, 0, 0, 255), White = new Color32(255, 255, 255, 255);
 }
 
@@ -62,6 +72,13 @@ sealed class Shot
     }
 
     public Color32 this[int x, int y] => pixels[(Height - 1 - y) * Width + x];
+
+    public int Count(Func<Color32, bool> match)
+    {
+        int count = 0;
+        foreach (Color32 pixel in pixels) if (match(pixel)) count++;
+        return count;
+    }
 
     // left, top, right, bottom (inclusive) of the pixels that match, or all -1 when none does
     public (int, int, int, int) Box(Func<Color32, bool> match)
