@@ -36,7 +36,8 @@ static class Player
             for (int x = 0; x < w; x++)
             {
                 Color32 c = color(x, y);
-                data[(y * w + x) * 4] = c.r; data[(y * w + x) * 4 + 1] = c.g; data[(y * w + x) * 4 + 2] = c.b; data[(y * w + x) * 4 + 3] = c.a;
+                int i = (y * w + x) * 4;
+                data[i] = c.r; data[i + 1] = c.g; data[i + 2] = c.b; data[i + 3] = c.a;
             }
         string path = Path.Combine(Folder, name);
         using (FileStream file = File.Create(path))
