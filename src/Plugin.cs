@@ -24,7 +24,7 @@ public sealed class Plugin : BaseUnityPlugin
         Hook(harmony, "Kolkata.UI.KolkataOsCharacterCreatorApp, Assembly-CSharp", "BuildArtworkPanel",
             nameof(AfterBuildArtworkPanel));
         Hook(harmony, "Metater.RandomNpcSkinPreviewUi, ScriptsAssDef", "Initialize",
-            nameof(AfterEmployeeSetup));
+            nameof(AfterInitialize));
     }
 
     /// <summary>
@@ -45,7 +45,7 @@ public sealed class Plugin : BaseUnityPlugin
     }
 
     // the NPC skin preview: the name tag tool
-    private static void AfterEmployeeSetup(object __instance)
+    private static void AfterInitialize(object __instance)
     {
         // Exceptions from a postfix propagate into the game's method, so they are caught and
         // logged.
