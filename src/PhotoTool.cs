@@ -305,7 +305,7 @@ internal sealed class PhotoTool
         int tmp = sourceWidth; sourceWidth = sourceHeight; sourceHeight = tmp;
         RefreshTexture();
         // Keeps the center and the percentage, and recomputes the height from the swapped aspect.
-        ResizeTo((int)sizeSlider.value);
+        ResizeTo(sizeSlider.value);
     }
 
     // ---- render: the placed rectangle becomes canvas-sized pixels ----

@@ -14,8 +14,6 @@ public sealed class Plugin : BaseUnityPlugin
 {
     internal static ManualLogSource Log;
 
-    public Plugin() { }
-
     void Awake()
     {
         Log = Logger;
