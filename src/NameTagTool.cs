@@ -204,13 +204,12 @@ namespace LanleLin
         internal static byte[] Convert(Color32[] source, int sw, int sh, float cx, float cy,
             float scale, float threshold, bool shading, bool invert)
         {
-            const int W = 128, H = 64;
-            var levels = new float[W * H];
-            var covered = new bool[W * H];
+            var levels = new float[Width * Height];
+            var covered = new bool[Width * Height];
             float left = cx - sw * scale / 2f, top = cy - sh * scale / 2f;
-            for (int y = 0; y < H; y++)
+            for (int y = 0; y < Height; y++)
             {
-                for (int x = 0; x < W; x++)
+                for (int x = 0; x < Width; x++)
                 {
                     float shade = 0f; int count = 0;
                     for (int oy = 0; oy < 4; oy++)
@@ -230,11 +229,11 @@ namespace LanleLin
                             // colour.
                             shade += level * alpha + (1f - alpha); count++;
                         }
-                    int index = y * W + x;
+                    int index = y * Width + x;
                     levels[index] = shade / 16f; covered[index] = count > 0;
                 }
             }
-            var bits = new byte[W * H / 8];
+            var bits = new byte[Width * Height / 8];
             // Darkness 50 leaves levels unchanged. At 95 the bias is 0.45, so a level of 0.8 drops
             // to 0.35 and becomes ink.
             float bias = threshold - 0.5f;
@@ -242,19 +241,19 @@ namespace LanleLin
             // Runs from the top row down, so error spreads with weights 7, 3, 5 and 1 over 16 only
             // to cells not yet visited. Error can reach uncovered cells, but those are skipped and
             // never inked.
-            for (int y = H - 1; y >= 0; y--)
-                for (int x = 0; x < W; x++)
+            for (int y = Height - 1; y >= 0; y--)
+                for (int x = 0; x < Width; x++)
                 {
-                    int index = y * W + x; if (!covered[index]) continue;
+                    int index = y * Width + x; if (!covered[index]) continue;
                     bool ink = levels[index] < 0.5f;
                     if (ink) bits[index >> 3] |= (byte)(1 << (index & 7));
                     if (!shading) continue;
                     float error = levels[index] - (ink ? 0f : 1f);
-                    if (x + 1 < W) levels[index + 1] += error * 7f / 16f;
+                    if (x + 1 < Width) levels[index + 1] += error * 7f / 16f;
                     if (y == 0) continue;
-                    if (x > 0) levels[index - W - 1] += error * 3f / 16f;
-                    levels[index - W] += error * 5f / 16f;
-                    if (x + 1 < W) levels[index - W + 1] += error / 16f;
+                    if (x > 0) levels[index - Width - 1] += error * 3f / 16f;
+                    levels[index - Width] += error * 5f / 16f;
+                    if (x + 1 < Width) levels[index - Width + 1] += error / 16f;
                 }
             return bits;
         }
