@@ -193,7 +193,7 @@ namespace UnityEngine.UIElements
                 T previous = current;
                 SetValueWithoutNotify(value);
                 if (!EqualityComparer<T>.Default.Equals(previous, current))
-                    SendEvent(new ChangeEvent<T> { previousValue = previous, newValue = current });
+                    SendEvent(new ChangeEvent<T> { newValue = current });
             }
         }
 
@@ -232,7 +232,6 @@ namespace UnityEngine.UIElements
 
     public class ChangeEvent<T> : EventBase
     {
-        public T previousValue { get; set; }
         public T newValue { get; set; }
     }
 
