@@ -1,24 +1,16 @@
+using System.Linq;
 using LanleLin;
 using UnityEngine;
 using Xunit;
 
 public class ConvertTests
 {
-    private static Color32[] Fill(int count, Color32 color)
-    {
-        var pixels = new Color32[count];
-        for (int i = 0; i < count; i++) pixels[i] = color;
-        return pixels;
-    }
+    private static Color32[] Fill(int count, Color32 color) => Enumerable.Repeat(color, count).ToArray();
 
-    private static bool Ink(byte[] bits, int x, int y) => (bits[(y * 128 + x) >> 3] & (1 << ((y * 128 + x) & 7))) != 0;
+    // cell index = y * 128 + x
+    private static bool Ink(byte[] bits, int index) => (bits[index >> 3] & (1 << (index & 7))) != 0;
 
-    private static int Count(byte[] bits)
-    {
-        int n = 0;
-        for (int i = 0; i < 128 * 64; i++) if ((bits[i >> 3] & (1 << (i & 7))) != 0) n++;
-        return n;
-    }
+    private static int Count(byte[] bits) => Enumerable.Range(0, 128 * 64).Count(i => Ink(bits, i));
 
     [Fact]
     public void CellsThePictureNeverTouchesStayEmpty()
@@ -30,8 +22,8 @@ public class ConvertTests
         int inside = 0;
         for (int y = 0; y < 64; y++)
             for (int x = 0; x < 128; x++)
-                if (x >= 56 && x < 72 && y >= 24 && y < 40) inside += Ink(bits, x, y) ? 1 : 0;
-                else Assert.False(Ink(bits, x, y), $"ink at {x}, {y}");
+                if (x >= 56 && x < 72 && y >= 24 && y < 40) inside += Ink(bits, y * 128 + x) ? 1 : 0;
+                else Assert.False(Ink(bits, y * 128 + x), $"ink at {x}, {y}");
         Assert.True(inside > 0);
     }
 
